@@ -112,7 +112,7 @@ namespace EmulatorLib
 				this.writer.WriteLine ("501 helo requires domain address");
 				return;
 			}
-			var domain = line.Substring(6);			
+			var domain = line.Substring(5);			
 			writer.WriteLine("250 Hello " + domain + ", I am glad to meet you");
 		}
 

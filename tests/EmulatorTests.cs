@@ -55,6 +55,7 @@ namespace EmulatorLib.Tests
                 Func<string, string> send = line => { writer.WriteLine(line); return reader.ReadLine(); };
 
                 Assert.StartsWith("220 ", reader.ReadLine());
+                Assert.Equal("250 Hello client.example, I am glad to meet you", send("HELO client.example"));
                 Assert.StartsWith("501 ", send("HELO"));
                 Assert.StartsWith("500 ", send("NOOP"));
                 Assert.Equal("250 Ok", send("MAIL FROM:<sender@example.org>"));
