@@ -31,6 +31,10 @@ namespace EmulatorLib
 				while (true)
 				{
 					var cmdLine = this.reader.ReadLine();
+					if (cmdLine == null)
+					{
+						break;
+					}
 					this.parseCommand(cmdLine);
 				}
 			}
@@ -87,7 +91,7 @@ namespace EmulatorLib
 			}                                    
             
 			var id = XFileWritter.saveEmailToFile(this.config, sb.ToString ());
-			writer.WriteLine("250 Ok: queued as " + id);
+			writer.WriteLine(id == null ? "451 Requested action aborted: local error in processing" : "250 Ok: queued as " + id);
 		}
 
 		private bool sw(string line, string command)

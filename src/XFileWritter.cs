@@ -9,7 +9,11 @@ namespace EmulatorLib
 
 		public static string saveEmailToFile(AppConfig config, string emailData)		
 		{
-			var uniqueId = DateTime.Now.ToString("yyyyMMddHHmmss") + rand.Next(1000, 9999).ToString();
+			string uniqueId;
+			lock (rand)
+			{
+				uniqueId = DateTime.Now.ToString("yyyyMMddHHmmss") + rand.Next(1000, 9999).ToString();
+			}
 			var emlFileName = Path.Combine(config.outputDirectory, uniqueId + ".eml");
 
 			try
@@ -19,7 +23,10 @@ namespace EmulatorLib
 					wt.Write(emailData);
 				}
 			}
-			catch (Exception ignore){}
+			catch (Exception ignore)
+			{
+				return null;
+			}
 
 			return uniqueId;
 		}

@@ -20,8 +20,8 @@ namespace EmulatorLib
 		{
 		    var thread = new System.Threading.Thread(this.runServer);
             thread.IsBackground = true;
-            thread.Start();
             this.isRunning = true;
+            thread.Start();
 		}
 
         public void stopServer()
@@ -56,7 +56,14 @@ namespace EmulatorLib
                     new Thread(threadClient.HandleClientConnection).Start();
                 }
             }
-            catch (Exception caught) {}
+            catch (Exception caught)
+            {
+                if (this.isRunning)
+                {
+                    Console.WriteLine("Error:" + caught.Message);
+                }
+                this.isRunning = false;
+            }
         }
 	}
 }

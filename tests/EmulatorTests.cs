@@ -81,6 +81,13 @@ namespace EmulatorLib.Tests
             Connect(port).Close();
             server.stopServer();
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+
+            var taken = new TcpListener(IPAddress.Loopback, port);
+            taken.Start();
+            var refused = StartServer(NewFolder(), port);
+            for (int attempt = 0; attempt < 50 && refused.isRunning; attempt++) Thread.Sleep(100);
+            taken.Stop();
+            Assert.False(refused.isRunning);
         }
 
         [Fact]
