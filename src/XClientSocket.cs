@@ -48,22 +48,22 @@ namespace EmulatorLib
 
 		private void parseCommand(string line)
 		{            
-			if(this.sw (line, "quit"))
+			if(this.startsWithCommand (line, "quit"))
 			{
 				this.handleQuit();
 				return;
 			}
-			if(this.sw(line, "helo"))
+			if(this.startsWithCommand(line, "helo"))
 			{
 				this.replyToHello(line);
 				return;
 			}			
-			if(this.sw(line, "mail from") || this.sw(line, "rcpt to"))
+			if(this.startsWithCommand(line, "mail from") || this.startsWithCommand(line, "rcpt to"))
 			{
 				writer.WriteLine("250 Ok");
 				return;
 			}
-			if (this.sw(line, "data"))
+			if (this.startsWithCommand(line, "data"))
 			{
 				this.handleDataRead();
 				return;
@@ -94,7 +94,7 @@ namespace EmulatorLib
 			writer.WriteLine(id == null ? "451 Requested action aborted: local error in processing" : "250 Ok: queued as " + id);
 		}
 
-		private bool sw(string line, string command)
+		private bool startsWithCommand(string line, string command)
 		{
 			if (string.IsNullOrEmpty (line) || string.IsNullOrEmpty (command)) return false;
 			if(line.Length < command.Length) return false;
