@@ -111,7 +111,7 @@ namespace EmulatorLib
 
 		private void replyToHello(string line)
 		{
-			if (line.Length < (6))
+			if (line.Length < 6)
 			{
 				this.writer.WriteLine ("501 helo requires domain address");
 				return;
